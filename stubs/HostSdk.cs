@@ -25,7 +25,6 @@ namespace SDM.Equipment.Capabilities
 
 namespace SDM.Equipment.Operation
 {
-    /// <summary>The host's handle of the operation under way.</summary>
     public sealed record OperationHandle(string Name);
 
     public enum EqpCommandStatus { Succeeded, Failed, Timeout, Cancelled }
@@ -104,12 +103,8 @@ namespace SDM.Equipment.Parts
 
         public static async Task<bool> WaitAsync(Port<Di> port, bool value, int timeoutMs, CancellationToken ct)
         {
-            var deadline = Environment.TickCount64 + timeoutMs;
-            while (TryRead(port) != value)
-            {
+            for (var deadline = Environment.TickCount64 + timeoutMs; TryRead(port) != value; await Task.Delay(10))
                 if (ct.IsCancellationRequested || Environment.TickCount64 >= deadline) return false;
-                await Task.Delay(10, CancellationToken.None);
-            }
             return true;
         }
     }
