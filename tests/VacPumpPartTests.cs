@@ -44,7 +44,7 @@ public class VacPumpPartTests
     [Fact]
     public async Task FlowActions_StartAndStop_DriveRunOutput()
     {
-        var part = Create();
+        var part = Create(wireRunning: false);
         IVacPumpActions actions = part;
         Assert.Equal((EqpCommandStatus.Succeeded, "Started"), Outcome(await actions.Start(new(Op), default)));
         Assert.Equal((true, VacPumpState.Running), (_run.Value, part.State));
@@ -60,8 +60,10 @@ public class VacPumpPartTests
         Assert.Equal(EqpCommandStatus.Succeeded, (await start).Status);
 
         _running.Value = false;
-        var timedOut = await Create("50").StartAsync(Op, default);
+        var pump = Create("50");
+        var timedOut = await pump.StartAsync(Op, default);
         Assert.Equal((EqpCommandStatus.Timeout, "RunFeedbackTimeout"), Outcome(timedOut));
+        Assert.Equal(VacPumpState.Stopped, pump.State);
         Assert.Contains("（50ms）", timedOut.Message);
 
         using var cts = new CancellationTokenSource(50);

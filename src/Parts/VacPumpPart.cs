@@ -76,7 +76,7 @@ public sealed class VacPumpPart : PartBase, IVacPump, IVacPumpActions, IPartObse
         {
             PortOperations.Set(Run, run);
             // Recorded only after the output is set, so State reports Running from the command
-            // alone even when the Running input is unbound or not yet true.
+            // alone when the Running input is unbound.
             _commandedRun = run;
             return WaitForRunningAsync(run, resource, ct);
         });
@@ -109,9 +109,9 @@ public sealed class VacPumpPart : PartBase, IVacPump, IVacPumpActions, IPartObse
         // Fault takes priority over running: an active fault input yields Fault even while
         // commanded to run.
         if (PortOperations.TryRead(Fault) == true) return VacPumpState.Fault;
-        // Either real feedback or the last command counts as running, so a missing Running input
-        // still gives a meaningful state.
-        if (PortOperations.TryRead(Running) == true || _commandedRun)
+        // A bound Running input decides; the last command counts only without it, so a missing
+        // Running input still gives a meaningful state.
+        if (PortOperations.TryRead(Running) ?? _commandedRun)
             return VacPumpState.Running;
         return VacPumpState.Stopped;
     }
