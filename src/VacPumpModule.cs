@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using SDM.Equipment.Parts;
 using SDM.Plugin.SDK;
 using SDM.Plugin.SDK.Registration;
 
@@ -31,11 +32,11 @@ public class VacPumpModule : PluginEntryBase
     /// </summary>
     public override Task StopAsync(CancellationToken ct) => Task.CompletedTask;
 
-    public override void ConfigureServices(Microsoft.Extensions.DependencyInjection.IServiceCollection services)
+    public override void ConfigureServices(IServiceCollection services)
     {
         services.AddSingleton<VacPumpPartTypeProvider>();
         // The alias exposes the same singleton instance as IPartTypeProvider, so the part type
         // system and direct resolution share one provider.
-        services.AddSingletonAlias<SDM.Equipment.Parts.IPartTypeProvider, VacPumpPartTypeProvider>();
+        services.AddSingletonAlias<IPartTypeProvider, VacPumpPartTypeProvider>();
     }
 }
